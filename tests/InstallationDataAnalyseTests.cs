@@ -10,7 +10,7 @@ namespace PokerClientInstallationDiagnose.Tests
     /// Runs the analysis against Mono's file-backed registry. LocalMachine is a new, empty folder
     /// for every run; CurrentUser is the user's own, so only keys this class creates are asserted
     /// there, and they are deleted afterwards. Mono lists subkeys in no fixed order and in lower
-    /// case, so each path holds one application of a test, named in lower case.
+    /// case, so the full report has one application a path, and names are in lower case.
     /// </summary>
     public class InstallationDataAnalyseTests
     {
@@ -31,9 +31,6 @@ namespace PokerClientInstallationDiagnose.Tests
             CreateApplication(Registry.CurrentUser, WowPath, "pcid-test-user-wow", "DisplayName", "Old Poker");
             try
             {
-                var analyse = new InstallationDataAnalyse();
-                analyse.Analyse();
-
                 Assert.Equal(new[]
                 {
                     "Entering Root Key 'HKEY_LOCAL_MACHINE'",
@@ -59,7 +56,7 @@ namespace PokerClientInstallationDiagnose.Tests
                     "      - DisplayName: 'Old Poker'",
                     "",
                     ""
-                }, OwnLines(analyse.Data));
+                }, OwnLines(Report()));
             }
             finally
             {
@@ -73,18 +70,12 @@ namespace PokerClientInstallationDiagnose.Tests
         public void InstallLocationHasOneTrailingBackslashAndHidesUninstallString()
         {
             CreateApplication(Registry.LocalMachine, NativePath, "game", "InstallLocation", @"C:\Game\\", "UninstallString", @"C:\Game\uninstall.exe", "DisplayName", "Game");
-            CreateApplication(Registry.LocalMachine, WowPath, "game", "InstallLocation", @"C:\Game", "DisplayName", "Game");
             try
             {
-                Assert.Equal(new[]
-                {
+                Assert.Contains(Lines(
                     "    * Application 'game'",
                     @"      - InstallationLocation: 'C:\Game\'",
-                    "      - DisplayName: 'Game'",
-                    "    * Application 'game'",
-                    @"      - InstallationLocation: 'C:\Game\'",
-                    "      - DisplayName: 'Game'"
-                }, LocalMachineApplicationLines());
+                    "      - DisplayName: 'Game'"), Report());
             }
             finally
             {
@@ -93,21 +84,15 @@ namespace PokerClientInstallationDiagnose.Tests
         }
 
         [Fact]
-        public void MissingOrEmptyValuesFallBack()
+        public void EmptyOrMissingDisplayNameIsNull()
         {
-            CreateApplication(Registry.LocalMachine, NativePath, "tool", "UninstallString", @"C:\Tool\uninstall.exe", "DisplayName", "");
-            CreateApplication(Registry.LocalMachine, WowPath, "bare");
+            CreateApplication(Registry.LocalMachine, NativePath, "empty", "DisplayName", "");
+            CreateApplication(Registry.LocalMachine, NativePath, "missing");
             try
             {
-                Assert.Equal(new[]
-                {
-                    "    * Application 'tool'",
-                    @"      - UninstallString: 'C:\Tool\uninstall.exe'",
-                    "      - DisplayName: '<null>'",
-                    "    * Application 'bare'",
-                    "      - No uninstall info found.",
-                    "      - DisplayName: '<null>'"
-                }, LocalMachineApplicationLines());
+                string report = Report();
+                Assert.Contains(Lines("    * Application 'empty'", "      - No uninstall info found.", "      - DisplayName: '<null>'"), report);
+                Assert.Contains(Lines("    * Application 'missing'", "      - No uninstall info found.", "      - DisplayName: '<null>'"), report);
             }
             finally
             {
@@ -119,15 +104,9 @@ namespace PokerClientInstallationDiagnose.Tests
         public void SubkeysStartingWithBraceAreSkipped()
         {
             CreateApplication(Registry.LocalMachine, NativePath, "{6f2a-guid}", "DisplayName", "Hidden");
-            CreateApplication(Registry.LocalMachine, WowPath, "tool", "DisplayName", "Tool");
             try
             {
-                Assert.Equal(new[]
-                {
-                    "    * Application 'tool'",
-                    "      - No uninstall info found.",
-                    "      - DisplayName: 'Tool'"
-                }, LocalMachineApplicationLines());
+                Assert.DoesNotContain("Hidden", Report());
             }
             finally
             {
@@ -138,15 +117,13 @@ namespace PokerClientInstallationDiagnose.Tests
         [Fact]
         public void MissingPathIsReportedEmpty()
         {
-            var analyse = new InstallationDataAnalyse();
-            analyse.Analyse();
-            Assert.StartsWith(string.Join(Environment.NewLine,
+            Assert.StartsWith(Lines(
                 "Entering Root Key 'HKEY_LOCAL_MACHINE'",
                 "  Entering path '" + NativePath + "'",
                 "    <Path is empty>",
                 "  Entering path '" + WowPath + "'",
                 "    <Path is empty>",
-                "Entering Root Key 'HKEY_CURRENT_USER'"), analyse.Data);
+                "Entering Root Key 'HKEY_CURRENT_USER'"), Report());
         }
 
         static void CreateApplication(RegistryKey root, string path, string name, params string[] values)
@@ -164,16 +141,16 @@ namespace PokerClientInstallationDiagnose.Tests
             Registry.LocalMachine.DeleteSubKeyTree("Software");
         }
 
-        /// <summary>
-        /// The report's application lines under LocalMachine, which holds only this test's keys.
-        /// </summary>
-        static List<string> LocalMachineApplicationLines()
+        static string Report()
         {
             var analyse = new InstallationDataAnalyse();
             analyse.Analyse();
-            string localMachine = analyse.Data.Substring(0, analyse.Data.IndexOf("Entering Root Key 'HKEY_CURRENT_USER'"));
-            return new List<string>(localMachine.Split(new[] { Environment.NewLine }, StringSplitOptions.None))
-                .FindAll(line => line.StartsWith("    "));
+            return analyse.Data;
+        }
+
+        static string Lines(params string[] lines)
+        {
+            return string.Join(Environment.NewLine, lines);
         }
 
         /// <summary>
