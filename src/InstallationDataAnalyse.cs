@@ -44,13 +44,13 @@ namespace PokerClientInstallationDiagnose
                             try
                             {
                                 string[] keys = key.GetSubKeyNames();
-                                foreach (string subkey in keys)
+                                foreach (string subKeyName in keys)
                                 {
                                     // Subkeys whose names start with a brace are skipped, so only
                                     // entries with a plain name appear in the report.
-                                    if (!subkey.StartsWith("{"))
+                                    if (!subKeyName.StartsWith("{"))
                                     {
-                                        var subKey = key.OpenSubKey(subkey);
+                                        var subKey = key.OpenSubKey(subKeyName);
                                         if (subKey != null)
                                         {
                                             // Lines for one application are gathered separately
@@ -59,7 +59,7 @@ namespace PokerClientInstallationDiagnose
                                             // entry in the report.
                                             var currentSubKeyBuilder = new StringBuilder();
 
-                                            currentSubKeyBuilder.AppendLine(indent + "* Application '" + subkey + "'");
+                                            currentSubKeyBuilder.AppendLine(indent + "* Application '" + subKeyName + "'");
 
                                             try
                                             {
