@@ -43,8 +43,7 @@ namespace PokerClientInstallationDiagnose
 
                             try
                             {
-                                string[] keys = key.GetSubKeyNames();
-                                foreach (string subKeyName in keys)
+                                foreach (string subKeyName in key.GetSubKeyNames())
                                 {
                                     // Subkeys whose names start with a brace are skipped, so only
                                     // entries with a plain name appear in the report.
